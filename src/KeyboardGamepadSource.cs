@@ -1,4 +1,5 @@
 using UnityEngine;
+using Skate;
 using UnityEngine.InputSystem;
 
 /// <summary>Keyboard + gamepad → one SkateInput. Held buttons set the *Held flags,
