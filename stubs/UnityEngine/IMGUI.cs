@@ -115,6 +115,7 @@ namespace UnityEngine
 
         static List<DrawnText> _texts = new List<DrawnText>();
         static List<DrawnText> _building = new List<DrawnText>();
+        static readonly List<Vector2> _anchors = new List<Vector2>();
         static List<Texture> _textures = new List<Texture>();
         static List<Texture> _texturesBuilding = new List<Texture>();
         static readonly Dictionary<int, (string name, Rect screen)> _controls = new Dictionary<int, (string, Rect)>();
@@ -146,7 +147,8 @@ namespace UnityEngine
             for (int i = 0; i < _building.Count; i++)
             {
                 var t = _building[i];
-                if (t.text == text && Mathf.Abs(t.rect.x - s.x) < 4f && Mathf.Abs(t.rect.y - s.y) < 4f)
+                var first = _anchors[i];
+                if (t.text == text && Mathf.Abs(first.x - s.x) < 5f && Mathf.Abs(first.y - s.y) < 5f)
                 {
                     // The last copy drawn is the text itself; the earlier ones are its outline.
                     _building[i] = new DrawnText { rect = s, text = text };
@@ -154,6 +156,7 @@ namespace UnityEngine
                 }
             }
             _building.Add(new DrawnText { rect = s, text = text });
+            _anchors.Add(s.position);
         }
 
         public static void DrawTexture(Rect r, Texture t) => DrawTexture(r, t, ScaleMode.StretchToFill);
@@ -239,7 +242,7 @@ namespace UnityEngine
             events.Add(new Event { type = EventType.Repaint });
             foreach (var e in events)
             {
-                if (e.type == EventType.Repaint) { _building = new List<DrawnText>(); _texturesBuilding = new List<Texture>(); }
+                if (e.type == EventType.Repaint) { _building = new List<DrawnText>(); _anchors.Clear(); _texturesBuilding = new List<Texture>(); }
                 var type = e.type;
                 for (int i = 0; i < guis.Count; i++)
                 {
