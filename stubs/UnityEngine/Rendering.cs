@@ -145,7 +145,15 @@ namespace UnityEngine
         public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
         public static Camera main => FindFirstObjectByType<Camera>();
-        public Vector3 WorldToScreenPoint(Vector3 p) => Vector3.zero;
+
+        /// <summary>Screen pixels from the bottom left, and the depth along the view in z.</summary>
+        public Vector3 WorldToScreenPoint(Vector3 p)
+        {
+            Vector3 v = Quaternion.Inverse(transform.rotation) * (p - transform.position);
+            float h = Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad) * v.z, w = h * Screen.width / Screen.height;
+            if (Mathf.Abs(v.z) < 1e-6f) return new Vector3(0f, 0f, v.z);
+            return new Vector3((v.x / w + 1f) * 0.5f * Screen.width, (v.y / h + 1f) * 0.5f * Screen.height, v.z);
+        }
     }
 
     public static class Gizmos
