@@ -48,7 +48,13 @@ namespace UnityEngine
         readonly Dictionary<int, Vector2> _offsets = new Dictionary<int, Vector2>();
         public Color color { get; set; } = Color.white;
         public Material() { }
-        public Material(Material source) { color = source.color; name = source.name; }
+        /// <summary>A copy with the source's colour, floats and texture offsets.</summary>
+        public Material(Material source)
+        {
+            color = source.color; name = source.name;
+            _floats = new Dictionary<int, float>(source._floats);
+            _offsets = new Dictionary<int, Vector2>(source._offsets);
+        }
         public void SetFloat(int id, float v) => _floats[id] = v;
         public float GetFloat(int id) => _floats.TryGetValue(id, out var v) ? v : 0f;
         public void SetTextureOffset(int id, Vector2 v) => _offsets[id] = v;
@@ -99,9 +105,13 @@ namespace UnityEngine
         public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
-    public class Renderer : Component
+    public class Renderer : Component, ICopyHook
     {
         Material _own;
+        /// <summary>A copied renderer shares the material until its own copy is asked for.</summary>
+        void ICopyHook.Copied() { _own = null; }
+        /// <summary>The mesh the bounds are measured on.</summary>
+        internal virtual Mesh BoundsMesh => GetComponent<MeshFilter>()?.sharedMesh;
         public bool enabled { get; set; } = true;
         public Material sharedMaterial { get; set; }
         /// <summary>This renderer's own copy of its material, made on first use.</summary>
@@ -115,11 +125,12 @@ namespace UnityEngine
             set { _own = value; sharedMaterial = value; }
         }
         public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
-        public virtual Bounds bounds
+        /// <summary>The world box around the mesh's local box carried through the transform.</summary>
+        public Bounds bounds
         {
             get
             {
-                var mesh = GetComponent<MeshFilter>()?.sharedMesh;
+                var mesh = BoundsMesh;
                 if (mesh == null) return new Bounds(transform.position, Vector3.zero);
                 var lb = mesh.bounds;
                 var b = new Bounds(transform.TransformPoint(lb.center), Vector3.zero);
@@ -137,6 +148,8 @@ namespace UnityEngine
     {
         public bool updateWhenOffscreen { get; set; }
         public Mesh sharedMesh { get; set; }
+        // There is no skinning: the mesh stands as it was bound, carried by this transform.
+        internal override Mesh BoundsMesh => sharedMesh;
     }
 
     public class Camera : Behaviour
@@ -156,6 +169,7 @@ namespace UnityEngine
         }
     }
 
+    /// <summary>Editor drawing: there is no scene view, so lines go nowhere.</summary>
     public static class Gizmos
     {
         public static Color color { get; set; }
