@@ -24,7 +24,7 @@ namespace Skate.Play
             ground.transform.position = new Vector3(0f, -0.5f, 0f);
             ground.AddComponent<BoxCollider>().size = new Vector3(200f, 1f, 200f);
 
-            var skater = SkaterFactory.Create(Vector3.zero, Quaternion.identity);
+            var skater = SceneManager.GetActiveScene().name == "Nanjing" ? RiggedSkater() : SkaterFactory.Create(Vector3.zero, Quaternion.identity);
             skater.AddComponent<WebMotionServer>();
 
             var cam = new GameObject("Main Camera");
@@ -32,6 +32,173 @@ namespace Skate.Play
             cam.AddComponent<SkateCamera>().SetTarget(skater.transform);
 
             new GameObject("HUD").AddComponent<SkateHud>();
+            BuildProps(skater.GetComponent<SkateController>());
+        }
+
+        /// <summary>
+        /// Nanjing's skater, from SkaterFactory's rigged branch: a placeholder human rig (an Animator with a
+        /// human Avatar, a skinned capsule, feet and toe bones by name) on a board of a deck and four wheels.
+        /// </summary>
+        static GameObject RiggedSkater()
+        {
+            var character = new GameObject("Character");
+            character.AddComponent<Animator>().avatar = new Avatar { name = "PlaceholderAvatar", isHuman = true };
+            var capsule = GameObject.CreatePrimitive(PrimitiveType.Capsule);
+            var skin = new GameObject("Mesh").AddComponent<SkinnedMeshRenderer>();
+            skin.sharedMesh = capsule.GetComponent<MeshFilter>().sharedMesh;
+            Object.DestroyImmediate(capsule);
+            skin.transform.SetParent(character.transform, false);
+            skin.transform.localPosition = new Vector3(0f, 0.875f, 0f);
+            skin.transform.localScale = new Vector3(0.35f, 0.875f, 0.35f);
+            var hips = Bone("Hips", character.transform, new Vector3(0f, 0.95f, 0f));
+            foreach (var side in new[] { "Left", "Right" })
+            {
+                // Feet apart along the board once the stance turns the rig sideways.
+                var foot = Bone(side + "Foot", hips, new Vector3(side == "Left" ? -0.22f : 0.22f, -0.87f, 0f));
+                Bone(side + "Toes", foot, new Vector3(0f, -0.05f, 0.13f));
+            }
+
+            // The board's length lies along x and its axles along z, as SkaterFactory turns it.
+            var board = new GameObject("Board");
+            Prim(PrimitiveType.Cube, board.transform, new Vector3(0f, 0.11f, 0f), new Vector3(0.8f, 0.02f, 0.21f));
+            foreach (var x in new[] { -0.27f, 0.27f })
+            {
+                Prim(PrimitiveType.Cube, board.transform, new Vector3(x, 0.09f, 0f), new Vector3(0.05f, 0.03f, 0.16f));
+                foreach (var z in new[] { -0.08f, 0.08f })
+                    Prim(PrimitiveType.Cylinder, board.transform, new Vector3(x, 0.05f, z), new Vector3(0.1f, 0.025f, 0.1f))
+                        .localRotation = Quaternion.Euler(90f, 0f, 0f);
+            }
+
+            var skater = SkaterFactory.Create(Vector3.zero, Quaternion.identity, character: character, board: board);
+            Object.DestroyImmediate(character);
+            Object.DestroyImmediate(board);
+            return skater;
+        }
+
+        static Transform Bone(string name, Transform parent, Vector3 localPos)
+        {
+            var t = new GameObject(name).transform;
+            t.SetParent(parent, false);
+            t.localPosition = localPos;
+            return t;
+        }
+
+        /// <summary>
+        /// The world props, all off the spawn's line straight ahead (+z): the street with traffic east,
+        /// the bike path west, the harbour with its boat south, the toys in a row left of the spawn
+        /// (west along x) and the plants behind on the right. Props have no colliders; their scripts
+        /// watch the skater's position themselves.
+        /// </summary>
+        static void BuildProps(SkateController skater)
+        {
+            // Prefabs live under an inactive holder: out of the world, while their copies come out active.
+            var prefabs = new GameObject("Prefabs").transform;
+            prefabs.gameObject.SetActive(false);
+            var bike = new GameObject("Bike").transform;   // 1 m long, facing -z
+            bike.SetParent(prefabs, false);
+            Prim(PrimitiveType.Cube, bike, new Vector3(0f, 0.32f, 0f), new Vector3(0.14f, 0.18f, 0.55f));
+            foreach (var z in new[] { -0.34f, 0.34f })
+                Prim(PrimitiveType.Cylinder, bike, new Vector3(0f, 0.15f, z), new Vector3(0.3f, 0.04f, 0.3f)).localRotation = Quaternion.Euler(0f, 0f, 90f);
+            Prim(PrimitiveType.Capsule, bike, new Vector3(0f, 0.6f, 0.05f), new Vector3(0.2f, 0.2f, 0.2f));
+            Prim(PrimitiveType.Sphere, bike, new Vector3(0f, 0.88f, 0f), new Vector3(0.16f, 0.16f, 0.16f));
+
+            var street = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            street.name = "Street";
+            street.transform.position = new Vector3(40f, -0.5f, 0f);
+            street.transform.localScale = new Vector3(16f, 1f, 600f);
+            var traffic = new GameObject("Traffic").AddComponent<Traffic>();
+            traffic.path = new[] { new Vector3(40f, 0f, -300f), new Vector3(40f, 0f, 300f) };
+            traffic.carPrefabs = new[]
+            {
+                Car(prefabs, "Taxi", new Vector3(1.8f, 1.5f, 4.4f)),
+                Car(prefabs, "Cop", new Vector3(1.9f, 1.55f, 4.8f)),
+                Car(prefabs, "SUV", new Vector3(2f, 1.9f, 4.8f)),
+            };
+            traffic.bikePrefab = bike.gameObject;
+            traffic.skater = skater;
+
+            var bikes = new GameObject("PathBikes").AddComponent<PathBikes>();
+            bikes.routes = new[]
+            {
+                new PathBikes.Route { pts = new[] { new Vector3(-45f, 0f, 60f), new Vector3(-45f, 0f, 40f), new Vector3(-45f, 0f, 20f), new Vector3(-45f, 0f, 0f) } },
+                new PathBikes.Route { pts = new[] { new Vector3(-45f, 0f, 0f), new Vector3(-45f, 0f, -20f), new Vector3(-55f, 0f, -35f), new Vector3(-75f, 0f, -40f) } },
+            };
+            bikes.bikePrefab = bike.gameObject;
+            bikes.count = 4;
+            bikes.spawnDistance = 40f;
+            bikes.modelYaw = 180f;
+            bikes.skater = skater;
+
+            var water = Prim(PrimitiveType.Plane, null, new Vector3(0f, -0.6f, -135f), new Vector3(20f, 1f, 6f));
+            water.name = "Water";
+            water.gameObject.AddComponent<WaterFlow>();
+            var boat = new GameObject("Boat");
+            boat.transform.position = new Vector3(0f, -0.4f, -130f);
+            Prim(PrimitiveType.Cube, boat.transform, new Vector3(0f, 0.3f, 0f), new Vector3(2.4f, 0.8f, 6f));
+            Prim(PrimitiveType.Cube, boat.transform, new Vector3(0f, 1.1f, 1f), new Vector3(1.8f, 0.9f, 2.2f));
+            var ferry = boat.AddComponent<Boat>();
+            ferry.a = new Vector3(-30f, 0f, -130f);
+            ferry.b = new Vector3(30f, 0f, -130f);
+            ferry.speed = 4f;
+
+            // The toys in a row west of the spawn: turn left and roll through them.
+            var rocker = new GameObject("Rocker");
+            rocker.transform.position = new Vector3(-6f, 0.1f, 0f);
+            Prim(PrimitiveType.Cube, rocker.transform, new Vector3(0f, 0.05f, 0f), new Vector3(3f, 0.1f, 1.2f));
+            rocker.AddComponent<Rocker>();
+            var spinner = new GameObject("Spinner");
+            spinner.transform.position = new Vector3(-12f, 0f, 1f);   // off the row's line, so passing turns it
+            Prim(PrimitiveType.Cylinder, spinner.transform, new Vector3(0f, 0.03f, 0f), new Vector3(3f, 0.03f, 3f));
+            Prim(PrimitiveType.Cube, spinner.transform, new Vector3(0f, 0.1f, 0f), new Vector3(2.6f, 0.08f, 0.2f));
+            spinner.AddComponent<Spinner>();
+            var frame = new GameObject("SwingFrame").transform;
+            frame.position = new Vector3(-18f, 0f, 0f);
+            Prim(PrimitiveType.Cube, frame, new Vector3(0f, 2.5f, 0f), new Vector3(0.1f, 0.1f, 3.2f));
+            foreach (var z in new[] { -1.5f, 1.5f }) Prim(PrimitiveType.Cylinder, frame, new Vector3(0f, 1.25f, z), new Vector3(0.1f, 1.25f, 0.1f));
+            var swing = new GameObject("Swing");
+            swing.transform.position = new Vector3(-18f, 0f, 0f);
+            Prim(PrimitiveType.Cube, swing.transform, new Vector3(0f, 0.3f, 0f), new Vector3(0.45f, 0.06f, 1.4f));
+            foreach (var z in new[] { -0.6f, 0.6f }) Prim(PrimitiveType.Cube, swing.transform, new Vector3(0f, 1.4f, z), new Vector3(0.03f, 2.2f, 0.03f));
+            var seats = swing.AddComponent<SwingSeats>();
+            seats.barAxis = Vector3.forward;
+            seats.pivot = new Vector3(-18f, 2.5f, 0f);
+
+            var wind = new GameObject("Wind").AddComponent<WindField>();
+            var spots = new[] { new Vector3(10f, 0f, -6f), new Vector3(13f, 0f, -10f), new Vector3(8f, 0f, -13f), new Vector3(16f, 0f, -5f) };
+            wind.plants = new Transform[spots.Length];
+            for (int i = 0; i < spots.Length; i++)
+            {
+                var plant = new GameObject("Plant" + (i + 1)).transform;
+                plant.position = spots[i];
+                float h = 0.8f + 0.6f * i;
+                Prim(PrimitiveType.Cylinder, plant, new Vector3(0f, h * 0.5f, 0f), new Vector3(0.12f, h * 0.5f, 0.12f));
+                Prim(PrimitiveType.Sphere, plant, new Vector3(0f, h, 0f), Vector3.one * (0.5f + 0.3f * i));
+                wind.plants[i] = plant;
+            }
+        }
+
+        /// <summary>A placeholder car prefab: body, cabin and four wheels filling size (width, height, length).</summary>
+        static GameObject Car(Transform prefabs, string name, Vector3 size)
+        {
+            var car = new GameObject(name).transform;
+            car.SetParent(prefabs, false);
+            Prim(PrimitiveType.Cube, car, new Vector3(0f, size.y * 0.37f, 0f), new Vector3(size.x, size.y * 0.45f, size.z));
+            Prim(PrimitiveType.Cube, car, new Vector3(0f, size.y * 0.8f, -size.z * 0.05f), new Vector3(size.x * 0.9f, size.y * 0.4f, size.z * 0.5f));
+            foreach (var x in new[] { -0.45f, 0.45f })
+                foreach (var z in new[] { -0.32f, 0.32f })
+                    Prim(PrimitiveType.Cylinder, car, new Vector3(x * size.x, 0.3f, z * size.z), new Vector3(0.6f, 0.1f, 0.6f)).localRotation = Quaternion.Euler(0f, 0f, 90f);
+            return car.gameObject;
+        }
+
+        /// <summary>A primitive without its collider (placeholder art), placed under parent.</summary>
+        static Transform Prim(PrimitiveType type, Transform parent, Vector3 localPos, Vector3 scale)
+        {
+            var go = GameObject.CreatePrimitive(type);
+            Object.DestroyImmediate(go.GetComponent<Collider>());
+            go.transform.SetParent(parent, false);
+            go.transform.localPosition = localPos;
+            go.transform.localScale = scale;
+            return go.transform;
         }
     }
 }
