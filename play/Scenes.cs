@@ -1,3 +1,4 @@
+using System.Linq;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Skate.Motion;
@@ -107,7 +108,8 @@ namespace Skate.Play
             street.transform.position = new Vector3(40f, -0.5f, 0f);
             street.transform.localScale = new Vector3(16f, 1f, 600f);
             var traffic = new GameObject("Traffic").AddComponent<Traffic>();
-            traffic.path = new[] { new Vector3(40f, 0f, -300f), new Vector3(40f, 0f, 300f) };
+            // A point every 20 m: Traffic finds the rider by the nearest point and keeps its cars around it.
+            traffic.path = Enumerable.Range(0, 31).Select(i => new Vector3(40f, 0f, -300f + 20f * i)).ToArray();
             traffic.carPrefabs = new[]
             {
                 Car(prefabs, "Taxi", new Vector3(1.8f, 1.5f, 4.4f)),
@@ -157,8 +159,8 @@ namespace Skate.Play
             foreach (var z in new[] { -1.5f, 1.5f }) Prim(PrimitiveType.Cylinder, frame, new Vector3(0f, 1.25f, z), new Vector3(0.1f, 1.25f, 0.1f));
             var swing = new GameObject("Swing");
             swing.transform.position = new Vector3(-18f, 0f, 0f);
-            Prim(PrimitiveType.Cube, swing.transform, new Vector3(0f, 0.3f, 0f), new Vector3(0.45f, 0.06f, 1.4f));
-            foreach (var z in new[] { -0.6f, 0.6f }) Prim(PrimitiveType.Cube, swing.transform, new Vector3(0f, 1.4f, z), new Vector3(0.03f, 2.2f, 0.03f));
+            Prim(PrimitiveType.Cube, swing.transform, new Vector3(0f, 0.2f, 0f), new Vector3(0.45f, 0.06f, 1.4f));
+            foreach (var z in new[] { -0.6f, 0.6f }) Prim(PrimitiveType.Cube, swing.transform, new Vector3(0f, 1.35f, z), new Vector3(0.03f, 2.3f, 0.03f));
             var seats = swing.AddComponent<SwingSeats>();
             seats.barAxis = Vector3.forward;
             seats.pivot = new Vector3(-18f, 2.5f, 0f);
