@@ -103,13 +103,14 @@ namespace Skate.Play
             Prim(PrimitiveType.Capsule, bike, new Vector3(0f, 0.6f, 0.05f), new Vector3(0.2f, 0.2f, 0.2f));
             Prim(PrimitiveType.Sphere, bike, new Vector3(0f, 0.88f, 0f), new Vector3(0.16f, 0.16f, 0.16f));
 
+            // The street starts 20 m behind the spawn, 40 m east, and runs south (-z), over the harbour.
             var street = GameObject.CreatePrimitive(PrimitiveType.Cube);
             street.name = "Street";
-            street.transform.position = new Vector3(40f, -0.5f, 0f);
-            street.transform.localScale = new Vector3(16f, 1f, 600f);
+            street.transform.position = new Vector3(40f, -0.5f, -260f);
+            street.transform.localScale = new Vector3(16f, 1f, 480f);
             var traffic = new GameObject("Traffic").AddComponent<Traffic>();
             // A point every 20 m: Traffic finds the rider by the nearest point and keeps its cars around it.
-            traffic.path = Enumerable.Range(0, 31).Select(i => new Vector3(40f, 0f, -300f + 20f * i)).ToArray();
+            traffic.path = Enumerable.Range(0, 25).Select(i => new Vector3(40f, 0f, -20f - 20f * i)).ToArray();
             traffic.carPrefabs = new[]
             {
                 Car(prefabs, "Taxi", new Vector3(1.8f, 1.5f, 4.4f)),
