@@ -37,7 +37,9 @@ namespace Skate.Play
 
             Slope(AddRamp("Kicker", false), new Vector3(0f, 0f, 44f), 32f, 6f, 4f, 3.2f);
 
-            // The quarter-pipe: a curve of steepening planks up to a deck that runs to the end.
+            // The quarter-pipe: a curve of steepening planks, kept thin so the ground ray meets no
+            // end face at the lip, and below 60 degrees so that ray starts inside the skater's own
+            // sphere.
             var qp = AddRamp("Quarter Pipe", false);
             Vector3 lip = new Vector3(0f, 0f, 75f);
             foreach (float pitch in new[] { 15f, 30f, 45f, 58f })
