@@ -44,6 +44,9 @@ namespace Skate.Play
             Vector3 lip = new Vector3(0f, 0f, 75f);
             foreach (float pitch in new[] { 15f, 30f, 45f, 58f })
                 lip = Slope(qp, lip, pitch, 0.9f, 20f, 0f);
+            // A deck behind closes it, low enough that the ray misses it at take-off.
+            float deck = lip.y - 0.4f;
+            Block("Deck", qp, new Vector3(0f, deck * 0.5f, lip.z + 1f), new Vector3(20f, deck, 2f));
 
             // Left of the start, facing -x, the fallen king: a rough slope up to his crown.
             var king = AddRamp("King Statue", true);
