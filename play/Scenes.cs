@@ -115,10 +115,10 @@ namespace Skate.Play
         }
 
         /// <summary>
-        /// The world props, all off the spawn's line straight ahead (+z): the street with traffic east,
-        /// the bike path west, the harbour with its boat south, the toys in a row left of the spawn
-        /// (west along x) and the plants behind on the right. Props have no colliders; their scripts
-        /// watch the skater's position themselves.
+        /// The world props, all off the skate line ahead (+z): straight behind the spawn the toys in a
+        /// row, a plaza, the street across with traffic and the harbour with its boat; the bike path
+        /// down the ground's left side; the plants behind on the right. Props have no colliders; their
+        /// scripts watch the skater's position themselves.
         /// </summary>
         static void BuildProps(SkateController skater)
         {
@@ -133,14 +133,16 @@ namespace Skate.Play
             Prim(PrimitiveType.Capsule, bike, new Vector3(0f, 0.6f, 0.05f), new Vector3(0.2f, 0.2f, 0.2f));
             Prim(PrimitiveType.Sphere, bike, new Vector3(0f, 0.88f, 0f), new Vector3(0.16f, 0.16f, 0.16f));
 
-            // The street starts 20 m behind the spawn, 40 m east, and runs south (-z), over the harbour.
+            // Behind the ground a plaza, then the street across (along x) with a wide quay beyond its
+            // lanes, then the harbour.
+            Block("Plaza", null, new Vector3(0f, -0.5f, -25.5f), new Vector3(40f, 1f, 13f));
             var street = GameObject.CreatePrimitive(PrimitiveType.Cube);
             street.name = "Street";
-            street.transform.position = new Vector3(40f, -0.5f, -260f);
-            street.transform.localScale = new Vector3(16f, 1f, 480f);
+            street.transform.position = new Vector3(220f, -0.5f, -56f);
+            street.transform.localScale = new Vector3(500f, 1f, 48f);
             var traffic = new GameObject("Traffic").AddComponent<Traffic>();
             // A point every 20 m: Traffic finds the rider by the nearest point and keeps its cars around it.
-            traffic.path = Enumerable.Range(0, 25).Select(i => new Vector3(40f, 0f, -20f - 20f * i)).ToArray();
+            traffic.path = Enumerable.Range(0, 26).Select(i => new Vector3(-30f + 20f * i, 0f, -40f)).ToArray();
             traffic.carPrefabs = new[]
             {
                 Car(prefabs, "Taxi", new Vector3(1.8f, 1.5f, 4.4f)),
@@ -153,8 +155,8 @@ namespace Skate.Play
             var bikes = new GameObject("PathBikes").AddComponent<PathBikes>();
             bikes.routes = new[]
             {
-                new PathBikes.Route { pts = new[] { new Vector3(-45f, 0f, 60f), new Vector3(-45f, 0f, 40f), new Vector3(-45f, 0f, 20f), new Vector3(-45f, 0f, 0f) } },
-                new PathBikes.Route { pts = new[] { new Vector3(-45f, 0f, 0f), new Vector3(-45f, 0f, -20f), new Vector3(-55f, 0f, -35f), new Vector3(-75f, 0f, -40f) } },
+                new PathBikes.Route { pts = new[] { new Vector3(-15f, 0f, 70f), new Vector3(-15f, 0f, 50f), new Vector3(-15f, 0f, 30f), new Vector3(-15f, 0f, 10f) } },
+                new PathBikes.Route { pts = new[] { new Vector3(-15f, 0f, 10f), new Vector3(-15f, 0f, -8f), new Vector3(-12f, 0f, -16f), new Vector3(-12f, 0f, -28f) } },
             };
             bikes.bikePrefab = bike.gameObject;
             bikes.count = 4;
@@ -162,39 +164,39 @@ namespace Skate.Play
             bikes.modelYaw = 180f;
             bikes.skater = skater;
 
-            var water = Prim(PrimitiveType.Plane, null, new Vector3(0f, -0.6f, -135f), new Vector3(20f, 1f, 6f));
+            var water = Prim(PrimitiveType.Plane, null, new Vector3(50f, -0.6f, -110f), new Vector3(24f, 1f, 6f));
             water.name = "Water";
             water.gameObject.AddComponent<WaterFlow>();
             var boat = new GameObject("Boat");
-            boat.transform.position = new Vector3(0f, -0.4f, -130f);
+            boat.transform.position = new Vector3(20f, -0.4f, -105f);
             Prim(PrimitiveType.Cube, boat.transform, new Vector3(0f, 0.3f, 0f), new Vector3(2.4f, 0.8f, 6f));
             Prim(PrimitiveType.Cube, boat.transform, new Vector3(0f, 1.1f, 1f), new Vector3(1.8f, 0.9f, 2.2f));
             var ferry = boat.AddComponent<Boat>();
-            ferry.a = new Vector3(-30f, 0f, -130f);
-            ferry.b = new Vector3(30f, 0f, -130f);
+            ferry.a = new Vector3(-10f, 0f, -105f);
+            ferry.b = new Vector3(50f, 0f, -105f);
             ferry.speed = 4f;
 
-            // The toys in a row west of the spawn: turn left and roll through them.
+            // The toys in a row behind the spawn: turn round and roll through them.
             var rocker = new GameObject("Rocker");
-            rocker.transform.position = new Vector3(-6f, 0.1f, 0f);
-            Prim(PrimitiveType.Cube, rocker.transform, new Vector3(0f, 0.05f, 0f), new Vector3(3f, 0.1f, 1.2f));
+            rocker.transform.position = new Vector3(0f, 0.1f, -6f);
+            Prim(PrimitiveType.Cube, rocker.transform, new Vector3(0f, 0.05f, 0f), new Vector3(1.2f, 0.1f, 3f));
             rocker.AddComponent<Rocker>();
             var spinner = new GameObject("Spinner");
-            spinner.transform.position = new Vector3(-12f, 0f, 1f);   // off the row's line, so passing turns it
+            spinner.transform.position = new Vector3(1f, 0f, -11f);   // off the row's line, so passing turns it
             Prim(PrimitiveType.Cylinder, spinner.transform, new Vector3(0f, 0.03f, 0f), new Vector3(3f, 0.03f, 3f));
             Prim(PrimitiveType.Cube, spinner.transform, new Vector3(0f, 0.1f, 0f), new Vector3(2.6f, 0.08f, 0.2f));
             spinner.AddComponent<Spinner>();
             var frame = new GameObject("SwingFrame").transform;
-            frame.position = new Vector3(-18f, 0f, 0f);
-            Prim(PrimitiveType.Cube, frame, new Vector3(0f, 2.5f, 0f), new Vector3(0.1f, 0.1f, 3.2f));
-            foreach (var z in new[] { -1.5f, 1.5f }) Prim(PrimitiveType.Cylinder, frame, new Vector3(0f, 1.25f, z), new Vector3(0.1f, 1.25f, 0.1f));
+            frame.position = new Vector3(0f, 0f, -16f);
+            Prim(PrimitiveType.Cube, frame, new Vector3(0f, 2.5f, 0f), new Vector3(3.2f, 0.1f, 0.1f));
+            foreach (var x in new[] { -1.5f, 1.5f }) Prim(PrimitiveType.Cylinder, frame, new Vector3(x, 1.25f, 0f), new Vector3(0.1f, 1.25f, 0.1f));
             var swing = new GameObject("Swing");
-            swing.transform.position = new Vector3(-18f, 0f, 0f);
-            Prim(PrimitiveType.Cube, swing.transform, new Vector3(0f, 0.2f, 0f), new Vector3(0.45f, 0.06f, 1.4f));
-            foreach (var z in new[] { -0.6f, 0.6f }) Prim(PrimitiveType.Cube, swing.transform, new Vector3(0f, 1.35f, z), new Vector3(0.03f, 2.3f, 0.03f));
+            swing.transform.position = new Vector3(0f, 0f, -16f);
+            Prim(PrimitiveType.Cube, swing.transform, new Vector3(0f, 0.2f, 0f), new Vector3(1.4f, 0.06f, 0.45f));
+            foreach (var x in new[] { -0.6f, 0.6f }) Prim(PrimitiveType.Cube, swing.transform, new Vector3(x, 1.35f, 0f), new Vector3(0.03f, 2.3f, 0.03f));
             var seats = swing.AddComponent<SwingSeats>();
-            seats.barAxis = Vector3.forward;
-            seats.pivot = new Vector3(-18f, 2.5f, 0f);
+            seats.barAxis = Vector3.right;
+            seats.pivot = new Vector3(0f, 2.5f, -16f);
 
             var wind = new GameObject("Wind").AddComponent<WindField>();
             var spots = new[] { new Vector3(10f, 0f, -6f), new Vector3(13f, 0f, -10f), new Vector3(8f, 0f, -13f), new Vector3(16f, 0f, -5f) };
