@@ -152,11 +152,12 @@ namespace Skate.Play
             traffic.bikePrefab = bike.gameObject;
             traffic.skater = skater;
 
+            // Bikes U-turn to their left at a dead end, so each end leaves room on that side.
             var bikes = new GameObject("PathBikes").AddComponent<PathBikes>();
             bikes.routes = new[]
             {
-                new PathBikes.Route { pts = new[] { new Vector3(-15f, 0f, 70f), new Vector3(-15f, 0f, 50f), new Vector3(-15f, 0f, 30f), new Vector3(-15f, 0f, 10f) } },
-                new PathBikes.Route { pts = new[] { new Vector3(-15f, 0f, 10f), new Vector3(-15f, 0f, -8f), new Vector3(-12f, 0f, -16f), new Vector3(-12f, 0f, -28f) } },
+                new PathBikes.Route { pts = new[] { new Vector3(-12f, 0f, 64f), new Vector3(-12f, 0f, 44f), new Vector3(-12f, 0f, 24f), new Vector3(-12f, 0f, 10f) } },
+                new PathBikes.Route { pts = new[] { new Vector3(-12f, 0f, 10f), new Vector3(-16f, 0f, -2f), new Vector3(-16f, 0f, -16f), new Vector3(-14f, 0f, -28f) } },
             };
             bikes.bikePrefab = bike.gameObject;
             bikes.count = 4;
