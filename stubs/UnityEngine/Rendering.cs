@@ -56,7 +56,6 @@ namespace UnityEngine
             _offsets = new Dictionary<int, Vector2>(source._offsets);
         }
         public void SetFloat(int id, float v) => _floats[id] = v;
-        public float GetFloat(int id) => _floats.TryGetValue(id, out var v) ? v : 0f;
         public void SetTextureOffset(int id, Vector2 v) => _offsets[id] = v;
         public Vector2 GetTextureOffset(int id) => _offsets.TryGetValue(id, out var v) ? v : Vector2.zero;
     }
@@ -102,7 +101,6 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public class Renderer : Component, ICopyHook
