@@ -50,7 +50,6 @@ namespace Skate
             // Added after the board is built, so BoardModel's lookup of the controller finds none.
             // SkateboardModel.Update looks it up in the parent later.
             go.AddComponent<SkateController>();
-            go.AddComponent<SkateAudio>();
             var tricks = go.AddComponent<TrickSystem>();
             tricks.deck = deck;
             tricks.body = body;
