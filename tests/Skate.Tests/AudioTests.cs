@@ -1,3 +1,5 @@
+using System.Globalization;
+using System.Text.RegularExpressions;
 using UnityEngine;
 using Xunit;
 
@@ -7,6 +9,10 @@ namespace Skate.Tests
     public class AudioTests : World
     {
         static AudioClip Track => MusicPlayer.Instance.Current;
+
+        /// <summary>The first number a pattern's group catches in what `sounds` printed.</summary>
+        static float Num(string sounds, string pattern) =>
+            float.Parse(Regex.Match(sounds, pattern).Groups[1].Value, CultureInfo.InvariantCulture);
 
         [Fact]
         public void MusicPausesSkipsMovesOnFollowsVolumeAndHoldsInQuickPause()
@@ -51,6 +57,57 @@ namespace Skate.Tests
             Send("click 1182 33");
             Assert.Same(held, Track);
             Assert.Contains("playing " + held.name, Send("sounds"));
+        }
+
+        [Fact]
+        public void SkateSoundsFollowDropPushSpeedGrindBailAndPause()
+        {
+            StartGame();
+            Send("tap enter");
+            // The flat map has no rail: one on the skater's line, 25 m to 55 m ahead.
+            var rail = new GameObject("Rail");
+            rail.transform.position = new Vector3(0f, 0.3f, 40f);
+            rail.AddComponent<Rail>().length = 30f;
+            string s = Send("sounds");
+            Assert.Single(Regex.Matches(s, "playing roll"));
+            Assert.Contains("playing roll volume 0.00 pitch 0.70", s);
+            GameSettings.SfxVolume = 0.5f;
+
+            // A plain ollie, then a charged one that drops further: its landing is louder.
+            Send("tap space");
+            Engine.StepSeconds(1.5f);
+            float small = Num(Send("sounds"), "one-shot land volume (\\S+)");
+            Send("down space");
+            Engine.StepSeconds(0.8f);
+            Send("up space");
+            Engine.StepSeconds(2f);
+            Assert.True(Num(Send("sounds"), "one-shot land volume (\\S+)") > small);
+
+            Send("down w");
+            Engine.StepSeconds(1.5f);
+            s = Send("sounds");
+            Assert.Contains("one-shot push volume 0.28", s);
+            Assert.InRange(Num(s, "roll volume (\\S+)"), 0.05f, 0.1f);
+            Assert.True(Num(s, "roll volume \\S+ pitch (\\S+)") > 1f);
+
+            Send("down leftShift");
+            Engine.StepSeconds(0.4f);
+            s = Send("sounds");
+            Assert.Contains("one-shot grindEnd", s);
+            Assert.Contains("playing grind volume 0.20", s);
+
+            // A kickflip too late to finish before landing.
+            Send("up leftShift", "up w", "tap space");
+            Engine.StepSeconds(0.5f);
+            Send("tap j");
+            Engine.StepSeconds(1.5f);
+            Assert.Contains("one-shot bail volume 0.50", Send("sounds"));
+
+            Send("tap escape", "down w", "tap space");
+            Engine.StepSeconds(1f);
+            s = Send("sounds");
+            Assert.DoesNotContain("one-shot", s);
+            Assert.Contains("playing roll volume 0.00", s);
         }
     }
 }
