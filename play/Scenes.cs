@@ -17,7 +17,7 @@ namespace Skate.Play
         {
         }
 
-        /// <summary>A map: the ground, the skater with the phone controller, the chase camera and the HUD.</summary>
+        /// <summary>A map: the ground, the skater with the phone controller, the chase camera, the score keeper and the HUD.</summary>
         static void BuildMap()
         {
             var ground = new GameObject("Ground");
@@ -31,6 +31,8 @@ namespace Skate.Play
             cam.AddComponent<Camera>();
             cam.AddComponent<SkateCamera>().SetTarget(skater.transform);
 
+            // The session's score keeper sits in the scene, so OnlineWorld finds it on the scene load.
+            new GameObject("ScoreSystem").AddComponent<ScoreSystem>();
             new GameObject("HUD").AddComponent<SkateHud>();
         }
     }

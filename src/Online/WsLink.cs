@@ -26,7 +26,7 @@ namespace Skate.Online
         public WsLink(int slot) { }
 
         /// <returns>The relay base address.</returns>
-        public static string Base() => DefaultBase;
+        public static string Base() => Environment.GetEnvironmentVariable("SKATE_RELAY") ?? DefaultBase;
 
         public int State => _state;
 

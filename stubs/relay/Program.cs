@@ -31,6 +31,7 @@ namespace Relay
 
         private static readonly Dictionary<string, List<Player>> _rooms = new Dictionary<string, List<Player>>();
         private static int _nextPid;
+        private static CancellationToken _stopping;
 
         /// <summary>Starts the server on 127.0.0.1 at the port from --port (default 8790).</summary>
         public static void Main(string[] args)
@@ -40,6 +41,7 @@ namespace Relay
             builder.Logging.SetMinimumLevel(LogLevel.Warning);
             builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, port));
             WebApplication app = builder.Build();
+            _stopping = app.Lifetime.ApplicationStopping;
             app.UseWebSockets(new WebSocketOptions { KeepAliveInterval = TimeSpan.FromSeconds(15) });
             app.Run(Handle);
             Console.WriteLine($"relay stand-in on ws://127.0.0.1:{port}/relay/ws/world?map=ID");
@@ -81,7 +83,10 @@ namespace Relay
             Task writer = me.WriteLoop();
             try
             {
-                await ReadLoop(me, room, ctx.RequestAborted);
+                // Stopping the relay drops its players at once, as a server going down would,
+                // rather than waiting for them to leave.
+                using var stop = CancellationTokenSource.CreateLinkedTokenSource(ctx.RequestAborted, _stopping);
+                await ReadLoop(me, room, stop.Token);
             }
             catch { /* aborted or broken socket: treated as a leave */ }
             lock (_rooms)
