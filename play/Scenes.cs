@@ -19,7 +19,7 @@ namespace Skate.Play
 
         /// <summary>
         /// A map: the ground and the skate line, the skater with the phone controller, the chase
-        /// camera and the HUD. The skater starts at the origin facing +z (the README's map).
+        /// camera, the score keeper and the HUD. The skater starts at the origin facing +z (the README's map).
         /// </summary>
         static void BuildMap()
         {
@@ -61,6 +61,8 @@ namespace Skate.Play
             cam.AddComponent<Camera>();
             cam.AddComponent<SkateCamera>().SetTarget(skater.transform);
 
+            // The session's score keeper sits in the scene, so OnlineWorld finds it on the scene load.
+            new GameObject("ScoreSystem").AddComponent<ScoreSystem>();
             new GameObject("HUD").AddComponent<SkateHud>();
         }
 
