@@ -1,4 +1,5 @@
 using UnityEngine;
+using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
 using Skate.Motion;
 
@@ -13,8 +14,15 @@ namespace Skate.Play
             foreach (var map in MapCatalog.All) SceneManager.AddScene(map.scene, BuildMap);
         }
 
+        /// <summary>The phone app: the phone's own sensors, and one scene with the sender.</summary>
         public static void RegisterPhone()
         {
+            // A phone has these; the game's computer does not. It starts lying flat, screen up.
+            GravitySensor.current = new GravitySensor();
+            GravitySensor.current.gravity.Set(new Vector3(0f, 0f, -1f));
+            LinearAccelerationSensor.current = new LinearAccelerationSensor();
+            Gyroscope.current = new Gyroscope();
+            SceneManager.AddScene("Phone", () => new GameObject("MotionSender").AddComponent<MotionSender>());
         }
 
         /// <summary>A map: the ground, the skater with the phone controller, the chase camera and the HUD.</summary>
