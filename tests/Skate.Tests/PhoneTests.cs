@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using Skate.Motion;
 using Skate.Play;
 using UnityEngine;
@@ -59,14 +60,21 @@ namespace Skate.Tests
             }
             Assert.Contains("devicemotion", page);
 
+            // The first 30 samples are the level pose; tilting forward and sideways pushes and steers.
             Vector3 level = new Vector3(0f, 0f, -1f);
             Post("/m", Samples(30, level));
-            Assert.Contains("LAN", Screen());
+            var skater = UnityEngine.Object.FindFirstObjectByType<SkateController>();
+            for (int i = 0; i < 10; i++) Post("/m", Samples(6, new Vector3(0.34f, 0.34f, -0.87f)));
+            string screen = Screen();
+            Assert.Contains("LAN", screen);
+            Assert.True(int.Parse(Regex.Match(screen, @"(\d+) km/h").Groups[1].Value) > 5);
+            Assert.InRange(skater.transform.eulerAngles.y, 10f, 180f);
 
             // An upward jolt pops; the next reply names it.
             Post("/m", Samples(1, level, new Vector3(0f, 0f, 1.5f)));
-            Post("/m", Samples(6, level));
             Assert.Contains(",pop,1,play,", Post("/m", Samples(6, level)));
+            Assert.Equal(SkateState.Air, skater.State);
+            Post("/m", Samples(6, level));
 
             // Rolling the right edge down after the pop is a heelflip.
             Vector3 rolled = new Vector3(0.26f, 0f, -0.97f);
