@@ -86,6 +86,8 @@ catch (Exception) { break; }   // listener stopped
 // Each connection gets its own pool thread, so a kept-alive connection never blocks new accepts.
 ThreadPool.QueueUserWorkItem(_ => Serve(c));
 }
+// A disable while the certificate was being made found no listener to stop; stopped here instead.
+try { _listener?.Stop(); } catch (Exception) { }
 }
 
 /// <summary>Keeping the certificate means the phone's exception outlives the Player, so the
