@@ -23,7 +23,7 @@ namespace Skate.Tests
         {
             // The game's certificate is self-signed.
             ServerCertificateCustomValidationCallback = (m, c, ch, e) => true,
-        }) { BaseAddress = new Uri("https://127.0.0.1:8443") };
+        }) { BaseAddress = new Uri("https://127.0.0.1:8443"), Timeout = TimeSpan.FromSeconds(10) };
 
         /// <summary>POSTs lines to the page's endpoint, then lets 0.1 s of frames take them in.</summary>
         string Post(string path, params string[] lines)
