@@ -25,7 +25,6 @@ namespace UnityEngine
         public EventType type { get; set; }
         public char character { get; set; }
         public KeyCode keyCode { get; set; }
-        public int button { get; set; }
         Vector2? _at;
 
         /// <summary>The mouse in the coordinates of the current GUI.matrix.</summary>
@@ -79,13 +78,12 @@ namespace UnityEngine
         public bool wordWrap { get; set; }
         public TextClipping clipping { get; set; }
         public FontStyle fontStyle { get; set; }
-        public bool richText { get; set; }
         public GUIStyleState normal { get; set; } = new GUIStyleState();
         public GUIStyle() { }
         public GUIStyle(GUIStyle other)
         {
             fontSize = other.fontSize; alignment = other.alignment; wordWrap = other.wordWrap;
-            clipping = other.clipping; fontStyle = other.fontStyle; richText = other.richText;
+            clipping = other.clipping; fontStyle = other.fontStyle;
             normal = new GUIStyleState { textColor = other.normal.textColor, background = other.normal.background };
         }
         public static GUIStyle none => new GUIStyle();
@@ -98,9 +96,7 @@ namespace UnityEngine
     public class GUISkin
     {
         public GUIStyle label { get; } = new GUIStyle { fontSize = 13, wordWrap = true };
-        public GUIStyle button { get; } = new GUIStyle { fontSize = 13, alignment = TextAnchor.MiddleCenter };
         public GUIStyle textField { get; } = new GUIStyle { fontSize = 13 };
-        public GUIStyle box { get; } = new GUIStyle { fontSize = 13, alignment = TextAnchor.UpperCenter };
     }
 
     public static class GUI
@@ -196,8 +192,6 @@ namespace UnityEngine
             else if (e.type == EventType.Repaint && content != null) Label(r, content.text, style);
             return false;
         }
-        public static bool Button(Rect r, string text) => Button(r, new GUIContent(text), skin.button);
-        public static bool Button(Rect r, string text, GUIStyle style) => Button(r, new GUIContent(text), style);
 
         public static void SetNextControlName(string name) { _nextName = name; }
         public static string GetNameOfFocusedControl() =>

@@ -15,10 +15,9 @@ namespace UnityEngine.InputSystem.Controls
     public class ButtonControl : InputControl
     {
         float _value;
-        int _downFrame = -1, _upFrame = -1;
+        int _downFrame = -1;
         public bool isPressed => _value >= 0.5f;
         public bool wasPressedThisFrame => _downFrame == Time.frameCount;
-        public bool wasReleasedThisFrame => _upFrame == Time.frameCount;
         public float ReadValue() => _value;
 
         /// <summary>Sets the control's value (0 or 1 for a key); crossing 0.5 makes this frame's edge.</summary>
@@ -27,7 +26,6 @@ namespace UnityEngine.InputSystem.Controls
             bool was = isPressed;
             _value = value;
             if (!was && isPressed) _downFrame = Time.frameCount;
-            if (was && !isPressed) _upFrame = Time.frameCount;
         }
     }
 
@@ -123,7 +121,6 @@ namespace UnityEngine.InputSystem
         public KeyControl rightArrowKey => this["right"];
         public KeyControl upArrowKey => this["up"];
         public KeyControl downArrowKey => this["down"];
-        public KeyControl backspaceKey => this["backspace"];
     }
 
     public class Gamepad : InputDevice

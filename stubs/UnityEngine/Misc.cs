@@ -15,7 +15,6 @@ namespace UnityEngine
         public static bool isPlaying => true;
         public static bool isFocused => true;
         public static int targetFrameRate { get; set; } = -1;
-        public static bool runInBackground { get; set; }
 
         /// <summary>The SKATE_DATA folder, or a folder in the user's home when it is unset.</summary>
         public static string persistentDataPath
@@ -53,7 +52,6 @@ namespace UnityEngine
     public static class SleepTimeout
     {
         public const int NeverSleep = -1;
-        public const int SystemSetting = -2;
     }
 
     public static class Debug
@@ -93,12 +91,10 @@ namespace UnityEngine
         public static float GetFloat(string key, float fallback = 0f) =>
             Get(key, "f:") is string s ? float.Parse(s, System.Globalization.CultureInfo.InvariantCulture) : fallback;
         public static string GetString(string key, string fallback = "") => Get(key, "s:") ?? fallback;
-        public static bool HasKey(string key) => Values.ContainsKey(key);
 
         public static void SetInt(string key, int v) => Values[key] = "i:" + v;
         public static void SetFloat(string key, float v) => Values[key] = "f:" + v.ToString("R", System.Globalization.CultureInfo.InvariantCulture);
         public static void SetString(string key, string v) => Values[key] = "s:" + v;
-        public static void DeleteKey(string key) => Values.Remove(key);
 
         public static void Save() => File.WriteAllText(Path.Combine(Application.persistentDataPath, "prefs.json"), JsonSerializer.Serialize(Values));
     }
@@ -106,8 +102,7 @@ namespace UnityEngine
     public class TextAsset : Object
     {
         public string text { get; }
-        public byte[] bytes { get; }
-        public TextAsset(string text) { this.text = text; bytes = System.Text.Encoding.UTF8.GetBytes(text); }
+        public TextAsset(string text) { this.text = text; }
     }
 
     /// <summary>Loads files from the Resources folder beside the program: text as TextAsset, .wav as AudioClip.</summary>
