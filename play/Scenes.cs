@@ -1,5 +1,6 @@
 using System.Linq;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
 using Skate.Motion;
 
@@ -14,13 +15,20 @@ namespace Skate.Play
             foreach (var map in MapCatalog.All) SceneManager.AddScene(map.scene, BuildMap);
         }
 
+        /// <summary>The phone app: the phone's own sensors, and one scene with the sender.</summary>
         public static void RegisterPhone()
         {
+            // A phone has these; the game's computer does not. It starts lying flat, screen up.
+            GravitySensor.current = new GravitySensor();
+            GravitySensor.current.gravity.Set(new Vector3(0f, 0f, -1f));
+            LinearAccelerationSensor.current = new LinearAccelerationSensor();
+            Gyroscope.current = new Gyroscope();
+            SceneManager.AddScene("Phone", () => new GameObject("MotionSender").AddComponent<MotionSender>());
         }
 
         /// <summary>
         /// A map: the ground and the skate line, the skater with the phone controller, the chase
-        /// camera and the HUD. The skater starts at the origin facing +z (the README's map).
+        /// camera, the score keeper and the HUD. The skater starts at the origin facing +z (the README's map).
         /// </summary>
         static void BuildMap()
         {
@@ -62,6 +70,8 @@ namespace Skate.Play
             cam.AddComponent<Camera>();
             cam.AddComponent<SkateCamera>().SetTarget(skater.transform);
 
+            // The session's score keeper sits in the scene, so OnlineWorld finds it on the scene load.
+            new GameObject("ScoreSystem").AddComponent<ScoreSystem>();
             new GameObject("HUD").AddComponent<SkateHud>();
             BuildProps(skater.GetComponent<SkateController>());
         }

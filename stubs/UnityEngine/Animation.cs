@@ -34,9 +34,9 @@ namespace UnityEngine
         static Transform Find(Transform t, string name)
         {
             if (t.name == name) return t;
-            foreach (Transform c in t)
+            for (int i = 0; i < t.childCount; i++)
             {
-                var found = Find(c, name);
+                var found = Find(t.GetChild(i), name);
                 if (found != null) return found;
             }
             return null;

@@ -9,7 +9,12 @@ namespace Skate.Tests
     public class PropsTests : World
     {
         static SkateController Skater => UnityEngine.Object.FindFirstObjectByType<SkateController>();
-        static Transform Find(string name) => GameObject.Find(name).transform;
+        static Transform Find(string name) => UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).First(t => t.name == name);
+        static Transform[] Children<T>() where T : Component
+        {
+            var t = UnityEngine.Object.FindFirstObjectByType<T>().transform;
+            return Enumerable.Range(0, t.childCount).Select(t.GetChild).ToArray();
+        }
 
         /// <summary>Lets frames run until done holds, at most 20 s.</summary>
         static void Until(Func<bool> done)
@@ -36,7 +41,7 @@ namespace Skate.Tests
 
             // Path bikes start on the northern route (the southern one is too near the skater): one
             // on the southern route has come through the joint.
-            Until(() => UnityEngine.Object.FindFirstObjectByType<PathBikes>().transform.Cast<Transform>().Any(b => b.position.z < -8f));
+            Until(() => Children<PathBikes>().Any(b => b.position.z < -8f));
 
             // Back through the toys, and a stop in the street's second lane: a vehicle comes.
             TurnRound();
@@ -53,8 +58,7 @@ namespace Skate.Tests
             // second lane will pass under it (it reaches the line 3.2 s after the push).
             Send("up s", "tap r");
             TurnRound();
-            var traffic = UnityEngine.Object.FindFirstObjectByType<Traffic>().transform;
-            Until(() => traffic.Cast<Transform>().Any(v => v.name != "Motorbike" && Mathf.Abs(v.position.z + 38.1f) < 0.3f && v.position.x > 65f && v.position.x < 70f));
+            Until(() => Children<Traffic>().Any(v => v.name != "Motorbike" && Mathf.Abs(v.position.z + 38.1f) < 0.3f && v.position.x > 65f && v.position.x < 70f));
             Send("down w");
             Engine.StepSeconds(1.7f);
             Send("down space");
