@@ -6,7 +6,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Text;
 
 namespace UnityEngine
@@ -132,11 +131,9 @@ namespace UnityEngine
             _oneShots.Add((c.name, volume * volumeScale));
         }
 
-        /// <summary>Sets the console's `sounds` and runs the clock of playing sources after each frame.</summary>
-        [ModuleInitializer]
-        internal static void Hook()
+        /// <summary>Runs the clock of playing sources after each frame.</summary>
+        static AudioSource()
         {
-            ConsoleHost.Sounds = Report;
             // Frame 1 is the first of a new world (Engine.Reset): what the last one played is gone.
             Engine.BeforeFrame += () => { if (Time.frameCount == 1) { _played.Clear(); _oneShots.Clear(); } };
             Engine.AfterFrame += () => Advance(Time.unscaledDeltaTime);
@@ -158,7 +155,7 @@ namespace UnityEngine
         }
 
         /// <summary>What `sounds` prints: the one-shots since last asked, then each playing source.</summary>
-        static string Report()
+        internal static string Report()
         {
             var inv = CultureInfo.InvariantCulture;
             var sb = new StringBuilder();

@@ -21,9 +21,6 @@ namespace UnityEngine
         static float _resumeAt;
         static readonly System.Collections.Generic.List<ButtonControl> _tapped = new System.Collections.Generic.List<ButtonControl>();
 
-        /// <summary>What the `sounds` command prints (the audio stand-in fills it in).</summary>
-        public static Func<string> Sounds = () => "";
-
         static CultureInfo Inv => CultureInfo.InvariantCulture;
         static float F(string s) => float.Parse(s, Inv);
 
@@ -104,7 +101,7 @@ namespace UnityEngine
                 case "screen":
                     return string.Concat(GUI.Texts.Select(t => t + "\n"));
                 case "where": return Where(line.Trim().Substring(5).Trim());
-                case "sounds": return Sounds();
+                case "sounds": return AudioSource.Report();
                 case "quit": Application.Quit(); break;
                 default: return "unknown command: " + p[0] + "\n";
             }
