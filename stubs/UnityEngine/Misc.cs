@@ -16,6 +16,8 @@ namespace UnityEngine
         public static bool isFocused => true;
         public static int targetFrameRate { get; set; } = -1;
 
+        static string _madeDir;
+
         /// <summary>The SKATE_DATA folder, or a folder in the user's home when it is unset.</summary>
         public static string persistentDataPath
         {
@@ -24,7 +26,8 @@ namespace UnityEngine
                 string dir = Environment.GetEnvironmentVariable("SKATE_DATA");
                 if (string.IsNullOrEmpty(dir))
                     dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".skate-game");
-                Directory.CreateDirectory(dir);
+                // Made once per folder: settings are read on every GUI pass.
+                if (dir != _madeDir) { Directory.CreateDirectory(dir); _madeDir = dir; }
                 return dir;
             }
         }
@@ -96,7 +99,11 @@ namespace UnityEngine
         public static void SetFloat(string key, float v) => Values[key] = "f:" + v.ToString("R", System.Globalization.CultureInfo.InvariantCulture);
         public static void SetString(string key, string v) => Values[key] = "s:" + v;
 
-        public static void Save() => File.WriteAllText(Path.Combine(Application.persistentDataPath, "prefs.json"), JsonSerializer.Serialize(Values));
+        public static void Save()
+        {
+            var values = Values;
+            File.WriteAllText(_file, JsonSerializer.Serialize(values));
+        }
     }
 
     public class TextAsset : Object
