@@ -31,7 +31,6 @@ namespace UnityEngine
         public Vector2 mousePosition
         {
             get => GUI.matrix.inverse.MultiplyPoint3x4(_at ?? ScreenMouse);
-            set => _at = GUI.matrix.MultiplyPoint3x4(value);
         }
 
         public static Event current { get; private set; } = new Event { type = EventType.Layout };
@@ -135,7 +134,6 @@ namespace UnityEngine
             return new Rect(x0, y0, Mathf.Max(a.x, b.x, c.x, d.x) - x0, Mathf.Max(a.y, b.y, c.y, d.y) - y0);
         }
 
-        public static void Label(Rect r, string text) => Label(r, text, skin.label);
         public static void Label(Rect r, string text, GUIStyle style)
         {
             if (Event.current.type != EventType.Repaint || string.IsNullOrEmpty(text)) return;
@@ -155,7 +153,6 @@ namespace UnityEngine
             _anchors.Add(s.position);
         }
 
-        public static void DrawTexture(Rect r, Texture t) => DrawTexture(r, t, ScaleMode.StretchToFill);
         public static void DrawTexture(Rect r, Texture t, ScaleMode mode) => DrawTexture(r, t, mode, true);
         public static void DrawTexture(Rect r, Texture t, ScaleMode mode, bool alphaBlend) =>
             DrawTexture(r, t, mode, alphaBlend, 0f, color, Vector4.zero, Vector4.zero);
@@ -202,7 +199,6 @@ namespace UnityEngine
             if (string.IsNullOrEmpty(name)) GUIUtility.keyboardControl = 0;
         }
 
-        public static string TextField(Rect r, string text, GUIStyle style) => TextField(r, text, -1, style);
         public static string TextField(Rect r, string text, int maxLength, GUIStyle style)
         {
             string name = _nextName;
@@ -264,7 +260,6 @@ namespace UnityEngine
         internal static void StartPass(int behaviour) { _next = (behaviour + 1) * 100000; }
 
         public static int GetControlID(FocusType focus) => ++_next;
-        public static int GetControlID(int hint, FocusType focus) => ++_next;
 
         public static void RotateAroundPivot(float angle, Vector2 pivot)
         {

@@ -129,7 +129,6 @@ namespace UnityEngine.InputSystem
         public static Gamepad current { get; set; }
 
         public StickControl leftStick { get; } = new StickControl();
-        public StickControl rightStick { get; } = new StickControl();
         public ButtonControl leftTrigger { get; } = new ButtonControl();
         public ButtonControl rightTrigger { get; } = new ButtonControl();
         public ButtonControl buttonSouth { get; } = new ButtonControl();

@@ -10,7 +10,7 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum ForceMode { Force, Acceleration, Impulse, VelocityChange }
+    public enum ForceMode { Acceleration }
     [Flags] public enum RigidbodyConstraints { None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezeRotationX = 16, FreezeRotationY = 32, FreezeRotationZ = 64, FreezePosition = 14, FreezeRotation = 112, FreezeAll = 126 }
     public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
     public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
@@ -33,7 +33,7 @@ namespace UnityEngine
     {
         Vector3? _movePos;
         Quaternion? _moveRot;
-        Vector3 _accel, _velocityChange;
+        Vector3 _accel;
         HashSet<Collider> _touching = new HashSet<Collider>();
 
         // The physics step runs once the first body exists.
@@ -51,7 +51,7 @@ namespace UnityEngine
         public bool isKinematic { get; set; }
         /// <summary>Whether Physics.gravity acts on the body.</summary>
         public bool useGravity { get; set; } = true;
-        /// <summary>Divides Force and Impulse.</summary>
+        /// <summary>Kept only: the game adds accelerations, which no mass divides.</summary>
         public float mass { get; set; } = 1f;
         /// <summary>World axes the body may not move or turn along.</summary>
         public RigidbodyConstraints constraints { get; set; }
@@ -65,18 +65,8 @@ namespace UnityEngine
         /// <summary>Turns the body to that in the next physics step.</summary>
         public void MoveRotation(Quaternion r) => _moveRot = r;
 
-        /// <summary>Adds to the velocity in the next physics step.</summary>
-        public void AddForce(Vector3 f, ForceMode mode = ForceMode.Force)
-        {
-            float m = Mathf.Max(1e-4f, mass);
-            switch (mode)
-            {
-                case ForceMode.Force: _accel += f / m; break;
-                case ForceMode.Acceleration: _accel += f; break;
-                case ForceMode.Impulse: _velocityChange += f / m; break;
-                case ForceMode.VelocityChange: _velocityChange += f; break;
-            }
-        }
+        /// <summary>Adds to the acceleration in the next physics step (the one mode the game passes).</summary>
+        public void AddForce(Vector3 f, ForceMode mode) => _accel += f;
 
         void ICopyHook.Copied() => _touching = new HashSet<Collider>();
 
@@ -86,13 +76,13 @@ namespace UnityEngine
             if (_movePos.HasValue) position = _movePos.Value;
             if (_moveRot.HasValue) rotation = _moveRot.Value;
             bool turned = _moveRot.HasValue;
-            Vector3 accel = _accel, change = _velocityChange;
+            Vector3 accel = _accel;
             _movePos = null; _moveRot = null;
-            _accel = _velocityChange = Vector3.zero;
+            _accel = Vector3.zero;
             if (isKinematic) return;
 
             var c = constraints;
-            Vector3 v = linearVelocity + change + (accel + (useGravity ? Physics.gravity : Vector3.zero)) * dt;
+            Vector3 v = linearVelocity + (accel + (useGravity ? Physics.gravity : Vector3.zero)) * dt;
             v = Free(v, c, RigidbodyConstraints.FreezePositionX);
             Vector3 w = Free(angularVelocity, c, RigidbodyConstraints.FreezeRotationX);
             angularVelocity = w;
@@ -123,7 +113,7 @@ namespace UnityEngine
                             float into = Vector3.Dot(v, normal);
                             if (into < 0f) v -= normal * into;
                             if (!touched.TryGetValue(other, out var col))
-                                touched[other] = col = new Collision { collider = other, relativeVelocity = -linearVelocity };
+                                touched[other] = col = new Collision { collider = other };
                             col.Add(new ContactPoint { point = point, normal = normal });
                             pushed = true;
                         }
@@ -160,8 +150,6 @@ namespace UnityEngine
         public bool isTrigger { get; set; }
         public PhysicsMaterial sharedMaterial { get; set; }
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
-        /// <summary>The world box around the shape.</summary>
-        public abstract Bounds bounds { get; }
 
         /// <summary>Where a ray from o along the unit d first meets the shape grown by inflate (a sphere cast); false from inside.</summary>
         internal abstract bool Cast(Vector3 o, Vector3 d, float inflate, out float t, out Vector3 normal);
@@ -210,17 +198,6 @@ namespace UnityEngine
             axes = new[] { r * Vector3.right, r * Vector3.up, r * Vector3.forward };
             half = Vector3.Scale(size, t.lossyScale) * 0.5f;
             half = new Vector3(Mathf.Abs(half.x), Mathf.Abs(half.y), Mathf.Abs(half.z));
-        }
-
-        public override Bounds bounds
-        {
-            get
-            {
-                Frame(out var c, out var a, out var h);
-                var e = new Vector3();
-                for (int j = 0; j < 3; j++) e[j] = Mathf.Abs(a[0][j]) * h.x + Mathf.Abs(a[1][j]) * h.y + Mathf.Abs(a[2][j]) * h.z;
-                return new Bounds(c, e * 2f);
-            }
         }
 
         internal override bool Cast(Vector3 o, Vector3 d, float inflate, out float t, out Vector3 normal)
@@ -281,8 +258,6 @@ namespace UnityEngine
         internal Vector3 WorldCenter => transform.TransformPoint(center);
         internal float WorldRadius => radius * MaxAbs(transform.lossyScale);
 
-        public override Bounds bounds => new Bounds(WorldCenter, Vector3.one * (2f * WorldRadius));
-
         internal override bool Cast(Vector3 o, Vector3 d, float inflate, out float t, out Vector3 normal)
         {
             bool hit = RaySphere(o, d, WorldCenter, WorldRadius + inflate, out t);
@@ -322,18 +297,6 @@ namespace UnityEngine
             Vector3 ab = b - a;
             float k = ab.sqrMagnitude > 1e-10f ? Mathf.Clamp01(Vector3.Dot(p - a, ab) / ab.sqrMagnitude) : 0f;
             return a + ab * k;
-        }
-
-        public override Bounds bounds
-        {
-            get
-            {
-                Segment(out var a, out var b, out float r);
-                var box = new Bounds(a, Vector3.zero);
-                box.Encapsulate(b);
-                box.Expand(2f * r);
-                return box;
-            }
         }
 
         internal override bool Cast(Vector3 o, Vector3 d, float inflate, out float t, out Vector3 normal)
@@ -380,8 +343,6 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider { get; set; }
-        public Transform transform => collider?.transform;
-        public Rigidbody rigidbody => collider?.attachedRigidbody;
     }
 
     public struct ContactPoint
@@ -395,10 +356,6 @@ namespace UnityEngine
     {
         readonly List<ContactPoint> _contacts = new List<ContactPoint>();
         public Collider collider { get; internal set; }
-        public GameObject gameObject => collider?.gameObject;
-        public Transform transform => collider?.transform;
-        public Rigidbody rigidbody => collider?.attachedRigidbody;
-        public Vector3 relativeVelocity { get; internal set; }
         public int contactCount => _contacts.Count;
         public ContactPoint GetContact(int i) => _contacts[i];
         internal void Add(ContactPoint p) => _contacts.Add(p);
@@ -407,7 +364,6 @@ namespace UnityEngine
     public static class Physics
     {
         public const int DefaultRaycastLayers = ~4;
-        public const int AllLayers = ~0;
         public static Vector3 gravity { get; set; } = new Vector3(0, -9.81f, 0);
 
         /// <summary>The live colliders on the mask's layers; triggers unless the query ignores them.</summary>
@@ -445,10 +401,6 @@ namespace UnityEngine
         /// <summary>The nearest collider the ray meets; colliders it starts inside are not hit.</summary>
         public static bool Raycast(Vector3 origin, Vector3 dir, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
             Nearest(Hits(origin, 0f, dir, maxDistance, layerMask, q), out hit);
-
-        /// <summary>Whether the ray meets any collider.</summary>
-        public static bool Raycast(Vector3 origin, Vector3 dir, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
-            Hits(origin, 0f, dir, maxDistance, layerMask, q).Any();
 
         /// <summary>Every collider the ray meets, in no particular order.</summary>
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 dir, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>

@@ -38,7 +38,6 @@ namespace UnityEngine
         }
         public void SetPixels32(Color32[] colors) => Array.Copy(colors, _pixels, Math.Min(colors.Length, _pixels.Length));
         public Color32[] GetPixels32() => (Color32[])_pixels.Clone();
-        public Color GetPixel(int x, int y) => _pixels[y * width + x];
         public void Apply() { }
     }
 
@@ -153,8 +152,6 @@ namespace UnityEngine
     public class Camera : Behaviour
     {
         public float fieldOfView { get; set; } = 60f;
-        public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
         public static Camera main => FindFirstObjectByType<Camera>();
 
         /// <summary>Screen pixels from the bottom left, and the depth along the view in z.</summary>
