@@ -64,10 +64,6 @@ namespace Skate.Tests
         {
             StartGame();
             Send("tap enter");
-            // The flat map has no rail: one on the skater's line, 25 m to 55 m ahead.
-            var rail = new GameObject("Rail");
-            rail.transform.position = new Vector3(0f, 0.3f, 40f);
-            rail.AddComponent<Rail>().length = 30f;
             string s = Send("sounds");
             Assert.Single(Regex.Matches(s, "playing roll"));
             Assert.Contains("playing roll volume 0.00 pitch 0.70", s);
@@ -83,7 +79,8 @@ namespace Skate.Tests
             Engine.StepSeconds(2f);
             Assert.True(Num(Send("sounds"), "one-shot land volume (\\S+)") > small);
 
-            Send("down w");
+            // Back at the start, a push along the line: Rail A is on the right of it.
+            Send("tap r", "down w");
             Engine.StepSeconds(1.5f);
             s = Send("sounds");
             Assert.Contains("one-shot push volume 0.28", s);
@@ -96,8 +93,8 @@ namespace Skate.Tests
             Assert.Contains("one-shot grindEnd", s);
             Assert.Contains("playing grind volume 0.20", s);
 
-            // A kickflip too late to finish before landing.
-            Send("up leftShift", "up w", "tap space");
+            // Back at the start, a kickflip too late to finish before landing.
+            Send("up leftShift", "up w", "tap r", "tap space");
             Engine.StepSeconds(0.5f);
             Send("tap j");
             Engine.StepSeconds(1.5f);

@@ -39,6 +39,11 @@ namespace Skate.Tests
             float spinner = Find("Spinner").eulerAngles.y, water = Water();
             Vector3 boat = Find("Boat").position;
 
+            // The camera at the start is near the plants: the wind sways them from frame to frame.
+            Vector3 plant = Find("Plant1").eulerAngles;
+            Engine.Step();
+            Assert.NotEqual(plant, Find("Plant1").eulerAngles);
+
             // Path bikes start on the northern route (the southern one is too near the skater): one
             // on the southern route has come through the joint.
             Until(() => Children<PathBikes>().Any(b => b.position.z < -8f));

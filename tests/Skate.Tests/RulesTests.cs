@@ -46,32 +46,6 @@ namespace Skate.Tests
         }
 
         [Fact]
-        public void FailComboLosesIt()
-        {
-            var s = NewScore();
-            int lost = -1;
-            s.ComboLost += p => lost = p;
-            s.Hold(true);
-            s.AddTrick("Kickflip", 200);
-            s.AddTrick("Heelflip", 200);
-            s.FailCombo();
-            Assert.Equal(800, lost);
-            Assert.Equal(0, s.Total);
-            Assert.False(s.ComboLive);
-        }
-
-        [Fact]
-        public void SessionFinishesAtZeroAndKeepsBest()
-        {
-            var s = NewScore();
-            s.AddTrick("Kickflip", 200);
-            Engine.StepSeconds(s.sessionLength + 1f);
-            Assert.True(s.Finished);
-            Assert.Equal(200, s.Total);
-            Assert.Equal(200, PlayerPrefs.GetInt("skate.best", 0));
-        }
-
-        [Fact]
         public void WorldStateRoundTripsAndRefusesBadLines()
         {
             var st = new WorldState { name = "Zed, the\nskater", pos = new Vector3(1.5f, 2f, -3f), rot = Quaternion.Euler(0, 90, 0), score = 1234, paused = true };

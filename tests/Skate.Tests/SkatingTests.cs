@@ -215,11 +215,12 @@ namespace Skate.Tests
         {
             Enter();
             Send("tap space", "tap j");
-            Engine.StepSeconds(121f);
+            Engine.StepSeconds(122f);
             string results = Screen();
             Assert.Contains("TIME!", results);
             Assert.Contains("NEW BEST!", results);
-            Assert.Contains("200", results);
+            // The results' total, drawn under TIME!.
+            Assert.Equal("200", Regex.Match(results, @"  TIME!\n.*  (\S+)\n").Groups[1].Value);
 
             Send("tap enter");
             Assert.Contains("2:00", Screen());
