@@ -209,8 +209,11 @@ public class Traffic : MonoBehaviour
                 // away; with dir 1 and _playerS 500, that is 240 to 279.
                 float at = _playerS - v.dir * Window * (0.85f + 0.15f * (float)_rng.NextDouble());
                 // Keep the respawn clear of other vehicles in the same lane.
+                float step = v.dir * 20f;
                 for (int tries = 0; tries < 6; tries++)
                 {
+                    // Past an end of the path the spot is that end, and the search turns back along it.
+                    if (at < 5f || at > total - 5f) { at = Mathf.Clamp(at, 5f, total - 5f); step = -step; }
                     bool clear = true;
                     foreach (var o in _v)
                         if (o != v && o.dir == v.dir && o.lane == v.lane
@@ -218,7 +221,7 @@ public class Traffic : MonoBehaviour
                     if (clear) break;
                     // Each try steps 20 m further back; after six tries the vehicle is placed
                     // anyway.
-                    at -= v.dir * 20f;
+                    at -= step;
                 }
                 v.s = Mathf.Clamp(at, 5f, total - 5f);
             }

@@ -39,6 +39,10 @@ namespace Skate.Tests
             float spinner = Find("Spinner").eulerAngles.y, water = Water();
             Vector3 boat = Find("Boat").position;
 
+            // Cars that come back in at the street's end (x -30) keep apart in each lane and direction.
+            var cars = Children<Traffic>().Where(c => c.name != "Motorbike" && c.position.x < 60f).ToArray();
+            Assert.DoesNotContain(cars, a => cars.Any(b => b != a && Mathf.Abs(a.position.z - b.position.z) < 0.1f && Mathf.Abs(a.position.x - b.position.x) < 5f));
+
             // The camera at the start is near the plants: the wind sways them from frame to frame.
             Vector3 plant = Find("Plant1").eulerAngles;
             Engine.Step();
