@@ -106,9 +106,11 @@ namespace Skate.Motion
                 return;
             }
 
-            // Angles of gravity relative to the neutral pose.
-            float roll = Mathf.Asin(Mathf.Clamp(g.x, -1f, 1f)) - Mathf.Asin(Mathf.Clamp(_neutral.x, -1f, 1f));
-            float pitch = Mathf.Asin(Mathf.Clamp(g.y, -1f, 1f)) - Mathf.Asin(Mathf.Clamp(_neutral.y, -1f, 1f));
+            // Angles of gravity relative to the neutral pose, read after turning the neutral pose
+            // onto flat (0, 0, -1), so a tilt reads both ways whichever way up the phone is held.
+            Vector3 gn = Quaternion.FromToRotation(_neutral, new Vector3(0f, 0f, -1f)) * g;
+            float roll = Mathf.Asin(Mathf.Clamp(gn.x, -1f, 1f));
+            float pitch = Mathf.Asin(Mathf.Clamp(gn.y, -1f, 1f));
             RollDeg = roll * Mathf.Rad2Deg;
             PitchDeg = pitch * Mathf.Rad2Deg;
 

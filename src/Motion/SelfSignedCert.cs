@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
@@ -131,7 +132,7 @@ if ((body[0] & 0x80) != 0) body = Concat(new byte[] { 0x00 }, body);
 return Tlv(0x02, body);
 }
 
-static byte[] Time(DateTime t) => Tlv(0x17, Encoding.ASCII.GetBytes(t.ToString("yyMMddHHmmss") + "Z"));
+static byte[] Time(DateTime t) => Tlv(0x17, Encoding.ASCII.GetBytes(t.ToString("yyMMddHHmmss", CultureInfo.InvariantCulture) + "Z"));
 
 /// <summary>Dotted OID → DER.</summary>
 static byte[] Oid(string dotted)

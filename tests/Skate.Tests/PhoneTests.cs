@@ -1,8 +1,10 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.RegularExpressions;
 using Skate.Motion;
@@ -50,15 +52,20 @@ namespace Skate.Tests
         public void PageSamplesAndCommandsDriveTheGameAndTheQrReadsBackTheUrl()
         {
             StartGame();
+            // The listener makes its certificate on its own thread first, here under a culture
+            // with another calendar.
+            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("th-TH");
             Send("tap enter");
-            // The listener makes its certificate on its own thread first.
             string page = null;
             for (int i = 0; i < 100 && page == null; i++)
             {
                 try { page = Fetch(HttpMethod.Get, "/"); }
                 catch (HttpRequestException) { System.Threading.Thread.Sleep(100); }
             }
+            CultureInfo.DefaultThreadCurrentCulture = null;
             Assert.Contains("devicemotion", page);
+            var cert = X509CertificateLoader.LoadCertificate(System.IO.File.ReadAllBytes(System.IO.Path.Combine(DataDir, "skate-web-cert.pfx")));
+            Assert.InRange(DateTime.Now, cert.NotBefore, cert.NotAfter);
 
             // The first 30 samples are the level pose; tilting forward and sideways pushes and steers.
             Vector3 level = new Vector3(0f, 0f, -1f);
@@ -82,7 +89,15 @@ namespace Skate.Tests
             Assert.Contains(",heelflip,", Post("/m", Samples(6, rolled)));
 
             Post("/cal");
-            Assert.False(UnityEngine.Object.FindFirstObjectByType<MotionReceiver>().Mapper.Calibrated);
+            var mapper = UnityEngine.Object.FindFirstObjectByType<MotionReceiver>().Mapper;
+            Assert.False(mapper.Calibrated);
+
+            // Calibrated held on its side, the phone still steers both ways.
+            Post("/m", Samples(30, Vector3.right));
+            Post("/m", Samples(6, new Vector3(0.94f, 0f, 0.34f)));
+            Assert.True(mapper.RollDeg > 10f);
+            Post("/m", Samples(6, new Vector3(0.94f, 0f, -0.34f)));
+            Assert.True(mapper.RollDeg < -10f);
 
             Post("/m", "NAME,Zed", "PAUSE");
             Assert.EndsWith(",paused,Zed", Post("/m"));
