@@ -220,7 +220,7 @@ namespace Skate
                     float strength = Mathf.Abs(_steer);
                     // The lean goes with the speed: a fast rider carves deep, a slow one
                     // barely shifts off the centre line.
-                    float effort = strength * (0.15f + 0.85f * Mathf.SmoothStep(0.3f, 0.95f, speed));
+                    float effort = strength * (0.15f + 0.85f * Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.3f, 0.95f, speed)));
                     // At standstill the body takes half the stick; at full speed it takes all of
                     // it.
                     target = PoseValues.Lerp(ps.stand, into, strength * (0.5f + 0.5f * speed));

@@ -160,7 +160,8 @@ namespace Skate
         {
             _score?.FailCombo();
             ResetAirTricks();
-            EndManual();
+            // The manual is dropped with the failed combo, not paid into a new one.
+            _manualTime = 0f;
             _grindTime = 0f;
             // The fall animation restarts from upright on every bail.
             _bailVisual = 0f;
@@ -210,7 +211,8 @@ namespace Skate
         {
             _score?.FailCombo();
             ResetAirTricks();
-            EndManual();
+            // The manual is dropped with the failed combo, not paid into a new one.
+            _manualTime = 0f;
             _grindTime = 0f;
         }
 
