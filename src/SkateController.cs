@@ -401,8 +401,8 @@ namespace Skate
             ManualActive = _input.manualHeld && Mathf.Abs(fwd) > manualMinSpeed;
 
             // Turning narrows with speed: 150°/s at rest, 107.5°/s at 7 m/s, 65°/s at maxSpeed.
-            float spin = Mathf.Clamp01(Mathf.Abs(fwd) / maxSpeed);
-            float turnRate = Mathf.Lerp(turnRateSlow, turnRateFast, spin);
+            float speed01 = Mathf.Clamp01(Mathf.Abs(fwd) / maxSpeed);
+            float turnRate = Mathf.Lerp(turnRateSlow, turnRateFast, speed01);
             if (ManualActive) turnRate *= 0.7f;
             // Steering is weaker while standing still.
             float steerPower = Mathf.Clamp01(Mathf.Abs(fwd) / 1.5f) * 0.6f + 0.4f;
@@ -589,14 +589,14 @@ namespace Skate
                 float d = Vector3.Distance(transform.position, top);
                 if (d >= reach) continue;
 
-                Vector3 ralDir = Vector3.ProjectOnPlane(rail.Direction, Vector3.up).normalized;
+                Vector3 candidateDir = Vector3.ProjectOnPlane(rail.Direction, Vector3.up).normalized;
                 // A vertical rail has no horizontal direction to compare against.
-                if (ralDir.sqrMagnitude < 1e-4f) continue;
+                if (candidateDir.sqrMagnitude < 1e-4f) continue;
 
                 // Either heading may be taken, matching whichever way the skater
                 // is moving along the rail.
-                if (Vector3.Angle(travel, ralDir) > grindMaxAngle &&
-                    Vector3.Angle(travel, -ralDir) > grindMaxAngle) continue;
+                if (Vector3.Angle(travel, candidateDir) > grindMaxAngle &&
+                    Vector3.Angle(travel, -candidateDir) > grindMaxAngle) continue;
 
                 // Shrinking reach to this distance means later rails must be closer, so the
                 // nearest matching rail is taken.
