@@ -245,22 +245,22 @@ namespace Skate
                 // selected card: an orange check in its corner
                 if (sel && Repaint)
                 {
-                    var col = new Rect(r.xMax - 40f, r.y + 10f, 30f, 30f);
-                    Box(col, Orange, 15f, 0f);                    // disc
-                    Box(col, Color.white, 15f, 2f);                // ring
+                    var badge = new Rect(r.xMax - 40f, r.y + 10f, 30f, 30f);
+                    Box(badge, Orange, 15f, 0f);                    // disc
+                    Box(badge, Color.white, 15f, 2f);                // ring
                     // the mark, drawn as two bars each turned about its own middle
-                    var L  = GUI.matrix;
+                    var was = GUI.matrix;
                     // RotateAroundPivot takes its pivot before GUI.matrix's scale, hence the
-                    // centre times u. Restoring L after each bar keeps the two rotations from
+                    // centre times u. Restoring the matrix after each bar keeps the two rotations from
                     // stacking.
-                    var s1 = new Rect(col.center.x + 1.5f, col.center.y - 8, 3.5f, 16);
+                    var s1 = new Rect(badge.center.x + 1.5f, badge.center.y - 8, 3.5f, 16);
                     GUIUtility.RotateAroundPivot(40f, s1.center * u);
                     Box(s1, Color.white, 1.5f);
-                    GUI.matrix = L;
-                    var s2 = new Rect(col.center.x - 6.5f, col.center.y - 1, 3.5f,  9);
+                    GUI.matrix = was;
+                    var s2 = new Rect(badge.center.x - 6.5f, badge.center.y - 1, 3.5f,  9);
                     GUIUtility.RotateAroundPivot(-40f, s2.center * u);
                     Box(s2, Color.white, 1.5f);
-                    GUI.matrix = L;
+                    GUI.matrix = was;
                 }
 
                 // Hover selects only on MouseMove, so a still mouse over a card doesn't undo an

@@ -140,18 +140,18 @@ namespace Skate
             // Track ends are inset 12 px, half the 24 px knob, so the knob stays inside the rect.
             // With a rect from x 0 to 364, the track runs 12 to 352, and a click at 182 gives (182
             // − 12) / 340 = 0.5.
-            float kX = r.x + 12f, kW = r.xMax - 12f;
+            float trackL = r.x + 12f, trackR = r.xMax - 12f;
             if (ev.type == EventType.MouseDown && r.Contains(ev.mousePosition))
             {
                 // Taking hotControl keeps drag and release routed here even after the pointer
                 // leaves the rect.
                 GUIUtility.hotControl = id;
-                v = Mathf.Clamp01((ev.mousePosition.x - kX) / (kW - kX));
+                v = Mathf.Clamp01((ev.mousePosition.x - trackL) / (trackR - trackL));
                 ev.Use();
             }
             else if (ev.type == EventType.MouseDrag && GUIUtility.hotControl == id)
             {
-                v = Mathf.Clamp01((ev.mousePosition.x - kX) / (kW - kX));
+                v = Mathf.Clamp01((ev.mousePosition.x - trackL) / (trackR - trackL));
                 ev.Use();
             }
             else if (ev.type == EventType.MouseUp && GUIUtility.hotControl == id)
@@ -162,10 +162,10 @@ namespace Skate
             if (ev.type == EventType.Repaint)
             {
                 float cy = r.center.y;
-                Box(new Rect(kX, cy - 4f, kW - kX, 8f), new Color(1f, 1f, 1f, 0.16f), 4f, 0f);
+                Box(new Rect(trackL, cy - 4f, trackR - trackL, 8f), new Color(1f, 1f, 1f, 0.16f), 4f, 0f);
                 // The fill is never under 8 px wide, so a zero volume still shows a rounded stub.
-                Box(new Rect(kX, cy - 4f, Mathf.Max(8f, (kW - kX) * v), 8f), Cyan, 4f, 0f);
-                Box(new Rect(kX + (kW - kX) * v - 12f, cy - 12f, 24f, 24f), Color.white, 12f, 0f);
+                Box(new Rect(trackL, cy - 4f, Mathf.Max(8f, (trackR - trackL) * v), 8f), Cyan, 4f, 0f);
+                Box(new Rect(trackL + (trackR - trackL) * v - 12f, cy - 12f, 24f, 24f), Color.white, 12f, 0f);
             }
             return v;
         }

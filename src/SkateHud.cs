@@ -439,7 +439,7 @@ namespace Skate
 			float pulse = urgent ? 1f + 0.08f * Mathf.Abs(Mathf.Sin(now * 6f)) : 1f;
 			Rect r = new Rect(w * 0.5f - 62f, 14f, 124f, 44f);
 			Box(r, urgent ? new Color(0.45f, 0.08f, 0.08f, 0.7f) : new Color(Ink.r, Ink.g, Ink.b, 0.58f), 22f);
-			TxtAt(new Vector2(r.center.x, r.center.y), $"{left / 60}:{left % 60:00}", 30, urgent ? Red : Color.white, pulse);
+			TxtAt(r.center, $"{left / 60}:{left % 60:00}", 30, urgent ? Red : Color.white, pulse);
 				if (_score.Overtime) Txt(new Rect(r.x - 40f, r.yMax + 2f, r.width + 80f, 22f), "FINISH YOUR TRICK", 14,
 					Color.Lerp(Gold, Color.white, 0.5f + 0.5f * Mathf.Sin(now * 8f)), TextAnchor.MiddleCenter, true, 1f);
 		}
@@ -689,17 +689,16 @@ namespace Skate
 		{
 			float u = 57f;
 			float wide = 166f;
-			// Panel width is 388: two 166-wide clusters, a 28 gap and 14 margins. h doubles as the
-			// left inset.
-			float done = 14f + wide + 28f + wide + 14f;
-			float im = 178f;
-			float h = 24f;
-			float y = 696f - im;
-			Box(new Rect(h, y, done, im), new Color(Ink.r, Ink.g, Ink.b, 0.5f), 16f);
+			// Panel width is 388: two 166-wide clusters, a 28 gap and 14 margins.
+			float panelW = 14f + wide + 28f + wide + 14f;
+			float panelH = 178f;
+			float inset = 24f;
+			float y = 696f - panelH;
+			Box(new Rect(inset, y, panelW, panelH), new Color(Ink.r, Ink.g, Ink.b, 0.5f), 16f);
 
 			var kb = Keyboard.current;
-			float x = h + 14f;
-			float z = x + wide + 28f;
+			float x = inset + 14f;
+			float rightX = x + wide + 28f;
 			float ty = y + 12f;
 			float my = ty + 48f + 5f;
 			float shy = my + 48f + 5f;
@@ -709,12 +708,12 @@ namespace Skate
 			Key(x + u, my, 52f, 48f, "S", "brake", kb != null && kb.sKey.isPressed);
 			Key(x + u * 2, my, 52f, 48f, "D", "steer", kb != null && kb.dKey.isPressed);
 			Key(x, shy, wide, 48f, "SHIFT", "grind", kb != null && (kb.leftShiftKey.isPressed || kb.rightShiftKey.isPressed));
-			Key(z, ty, 52f, 48f, "U", "grab", kb != null && kb.uKey.isPressed);
-			Key(z + u * 2, ty, 52f, 48f, "R", "reset", kb != null && kb.rKey.isPressed);
-			Key(z, my, 52f, 48f, "J", "kickflip", kb != null && kb.jKey.isPressed);
-			Key(z + u, my, 52f, 48f, "K", "heelflip", kb != null && kb.kKey.isPressed);
-			Key(z + u * 2, my, 52f, 48f, "L", "shove-it", kb != null && kb.lKey.isPressed);
-			Key(z, shy, wide, 48f, "SPACE", "ollie", kb != null && kb.spaceKey.isPressed);
+			Key(rightX, ty, 52f, 48f, "U", "grab", kb != null && kb.uKey.isPressed);
+			Key(rightX + u * 2, ty, 52f, 48f, "R", "reset", kb != null && kb.rKey.isPressed);
+			Key(rightX, my, 52f, 48f, "J", "kickflip", kb != null && kb.jKey.isPressed);
+			Key(rightX + u, my, 52f, 48f, "K", "heelflip", kb != null && kb.kKey.isPressed);
+			Key(rightX + u * 2, my, 52f, 48f, "L", "shove-it", kb != null && kb.lKey.isPressed);
+			Key(rightX, shy, wide, 48f, "SPACE", "ollie", kb != null && kb.spaceKey.isPressed);
 		}
 
 		// one key cap: a face with what it does underneath, dropping when held
@@ -843,8 +842,7 @@ namespace Skate
 			{
 				// the settings panel is the click target here, no menu card behind it
 				Matrix4x4 wasMatrix = GUI.matrix;
-				bool done = _panel.Draw(w);
-				if (done) { _settingsOpen = false; GUI.FocusControl(null); }
+				if (_panel.Draw(w)) { _settingsOpen = false; GUI.FocusControl(null); }
 				// Re-reads the same hints key Start uses, so a change made in the panel takes
 				// effect at once.
 				_showKeys = PlayerPrefs.GetInt("skate.hudkeys", 1) == 1;
@@ -892,7 +890,7 @@ namespace Skate
 			by += 56f;
 			// Time.timeScale persists across scene loads, so normal speed is restored before
 			// leaving.
-			if (Btn(new Rect(bx, by, bw, 46f), "Main menu", false, 20)) { Time.timeScale = 1f; SceneManager.LoadScene("MainMenu"); }
+			if (Btn(new Rect(bx, by, bw, 46f), "Main menu", false, 20)) { Time.timeScale = 1f; SceneManager.LoadScene(MapCatalog.MenuScene); }
 			by += 56f;
 
 			DrawMusicBar(new Rect(bx, by, bw, 46f));
