@@ -83,8 +83,7 @@ namespace Skate
             var items = new List<(MeshRenderer r, Bounds local)>();
             foreach (var r in renderers)
             {
-                var local = LocalBounds(r);
-                items.Add((r, local));
+                items.Add((r, LocalBounds(r)));
             }
             if (items.Count == 0) return;
 
@@ -95,8 +94,8 @@ namespace Skate
             float best = 0f;
             for (int i = 0; i < items.Count; i++)
             {
-                float area = items[i].local.size.x * items[i].local.size.y * items[i].local.size.z;
-                if (area > best) { best = area; deck = i; }
+                float volume = items[i].local.size.x * items[i].local.size.y * items[i].local.size.z;
+                if (volume > best) { best = volume; deck = i; }
             }
             DeckCenter = items[deck].local.center;
             DeckTop = FlatTop(items[deck].r, items[deck].local);
@@ -124,8 +123,7 @@ namespace Skate
             var claimed = new HashSet<int>(wheels);
             foreach (int w in wheels)
             {
-                var wb = items[w].local;
-                var center = wb.center;
+                var center = items[w].local.center;
 
                 // The pivot sits at the wheel centre, so rotating it about local z spins the wheel
                 // in place.

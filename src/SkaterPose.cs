@@ -152,8 +152,7 @@ namespace Skate
             c.lean = Mathf.Lerp(c.lean, target.lean, blend);
             // Rail sway uses rate 16, so on default settings the body follows the balance faster
             // than the rest of the pose.
-            var sway = Mathf.Lerp(c.sway, target.sway, 1f - Mathf.Exp(-(grind ? 16f : response) * dt));
-            c.sway = sway;
+            c.sway = Mathf.Lerp(c.sway, target.sway, 1f - Mathf.Exp(-(grind ? 16f : response) * dt));
             c.legSpread = Mathf.Lerp(c.legSpread, target.legSpread, blend);
             c.forearm = Mathf.Lerp(c.forearm, target.forearm, armBlend);
             c.armLUp = Mathf.Lerp(c.armLUp, target.armLUp, armBlend);
