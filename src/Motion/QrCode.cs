@@ -84,7 +84,7 @@ namespace Skate.Motion
             // skips them. Each mask redraws them.
             DrawFormat(0, size, Set);
 
-            int bitCount = codewords.Length * 8, k0 = 0;
+            int bitCount = codewords.Length * 8, bitIndex = 0;
             for (int right = size - 1; right >= 1; right -= 2)
             {
                 // Column 6 is the vertical timing line. After it, every column pair is shifted one
@@ -99,9 +99,9 @@ namespace Skate.Motion
                         bool upward = ((right + 1) & 2) == 0;
                         int y = upward ? size - 1 - vert : vert;
                         // Modules left once the codewords run out stay light.
-                        if (fn[y, x] || k0 >= bitCount) continue;
-                        m[y, x] = ((codewords[k0 >> 3] >> (7 - (k0 & 7))) & 1) != 0;
-                        k0++;
+                        if (fn[y, x] || bitIndex >= bitCount) continue;
+                        m[y, x] = ((codewords[bitIndex >> 3] >> (7 - (bitIndex & 7))) & 1) != 0;
+                        bitIndex++;
                     }
             }
 
@@ -161,7 +161,7 @@ namespace Skate.Motion
                         int[] rev = { 0, 0, 0, 0, 1, 0, 1, 1, 1, 0, 1 };
                         for (int j = 0; j < 11; j++)
                         {
-                            bool v = (hv == 0 ? m[a, i + j] : m[i + j, a]) ? true : false;
+                            bool v = hv == 0 ? m[a, i + j] : m[i + j, a];
                             if (v != (pat[j] == 1)) f = false;
                             if (v != (rev[j] == 1)) r = false;
                         }

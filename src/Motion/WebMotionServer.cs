@@ -97,12 +97,12 @@ X509Certificate2 LoadOrCreateCertificate()
 // Any change in the addresses, or in their order, changes the stamp and regenerates the
 // certificate.
 string key = string.Join(",", _ips);
-string stamp = _certPath + ".ips";
+string stampPath = _certPath + ".ips";
 string keyPath = _certPath + ".key";
 try
 {
 if (System.IO.File.Exists(_certPath) && System.IO.File.Exists(keyPath)
-&& System.IO.File.Exists(stamp) && System.IO.File.ReadAllText(stamp) == key)
+&& System.IO.File.Exists(stampPath) && System.IO.File.ReadAllText(stampPath) == key)
 return SelfSignedCert.Load(System.IO.File.ReadAllBytes(_certPath), System.IO.File.ReadAllText(keyPath));
 }
 catch (Exception) { }
@@ -113,7 +113,7 @@ try
 System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(_certPath));
 System.IO.File.WriteAllBytes(_certPath, der);
 System.IO.File.WriteAllText(keyPath, keyXml);
-System.IO.File.WriteAllText(stamp, key);
+System.IO.File.WriteAllText(stampPath, key);
 }
 catch (Exception) { }
 return crt;

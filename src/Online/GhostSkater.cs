@@ -184,8 +184,7 @@ namespace Skate.Online
             // Drop samples well behind the playhead, keeping one to blend from.
             while (_buf.Count > 3 && _buf[1].t < playT - 0.5f) _buf.RemoveAt(0);
 
-            WorldState s = Pick(playT);
-            ApplyState(in s, dt);
+            ApplyState(Pick(playT), dt);
         }
 
         WorldState Pick(float playT)
