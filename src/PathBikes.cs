@@ -315,8 +315,8 @@ namespace Skate
 
             // Look-ahead is 0.45 s of travel, clamped to 4–9 m. At 15 m/s that is 6.75 m.
             float look = Mathf.Clamp(b.speed * 0.45f, 4f, 9f);
-            SampleAt(b, b.s + b.dir * look, out var lookPt, out var wn);
-            var lanePt = lookPt + Vector3.Cross(Vector3.up, wn) * b.lat;
+            SampleAt(b, b.s + b.dir * look, out var lookPt, out var lookTan);
+            var lanePt = lookPt + Vector3.Cross(Vector3.up, lookTan) * b.lat;
             var flat = lanePt - b.pos; flat.y = 0f;
             // Hold the heading when there's nowhere new to steer to (flat.sqrMagnitude ~ 0 at a lane's end):
             // Atan2(0,0) would otherwise read as heading 0 and yank the bike sideways for a frame.

@@ -350,13 +350,13 @@ namespace Skate
                 int len = Rate;
                 var d = new float[len];
                 uint st = 31337;
-                float lp = 0f, prev = 0f;
+                float hp = 0f, prev = 0f;
                 for (int i = 0; i < len; i++)
                 {
                     float n = Noise(ref st);
-                    lp = 0.82f * (lp + n - prev); // one-pole high-pass
+                    hp = 0.82f * (hp + n - prev); // one-pole high-pass
                     prev = n;
-                    float band = lp;
+                    float band = hp;
                     float squeal = Mathf.Sin(i * Mathf.PI * 2f * 1480f / len) * 0.22f
                         + Mathf.Sin(i * Mathf.PI * 2f * 2210f / len) * 0.14f
                         + Mathf.Sin(i * Mathf.PI * 2f * 740f / len) * 0.12f;
