@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Skate.Tests
 {
-    /// <summary>Jobs 5 and 12: the music player and the skate sounds, heard through `sounds`.</summary>
+    /// <summary>The music player and the skate sounds, heard through `sounds`.</summary>
     public class AudioTests : World
     {
         static AudioClip Track => MusicPlayer.Instance.Current;

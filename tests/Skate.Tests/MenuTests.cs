@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Skate.Tests
 {
-    /// <summary>Jobs 1 to 4 and 10: the menus and the HUD, driven as a person at the console would.</summary>
+    /// <summary>The menus and the HUD, driven as a person at the console would.</summary>
     public class MenuTests : World
     {
         [Fact]

@@ -16,7 +16,7 @@ using Xunit;
 
 namespace Skate.Tests
 {
-    /// <summary>Job 16: the game in a relay room with a second player.</summary>
+    /// <summary>The game in a relay room with a second player.</summary>
     public class OnlineTests : World
     {
         Process _relay;

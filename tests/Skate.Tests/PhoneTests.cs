@@ -18,7 +18,7 @@ using ZXing.Common;
 
 namespace Skate.Tests
 {
-    /// <summary>Jobs 14 and 15: the phone page served by the game, and the phone app, over loopback.</summary>
+    /// <summary>The phone page served by the game, and the phone app, over loopback.</summary>
     public class PhoneTests : World
     {
         readonly HttpClient _http = new HttpClient(new HttpClientHandler

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Skate.Tests
 {
-    /// <summary>Jobs 13 and 17: the rigged skater and the world props, ridden from the console.</summary>
+    /// <summary>The rigged skater and the world props, ridden from the console.</summary>
     public class PropsTests : World
     {
         static SkateController Skater => UnityEngine.Object.FindFirstObjectByType<SkateController>();

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Skate.Tests
 {
-    /// <summary>Jobs 6 to 9 and 11: riding the first map's skate line from the console.</summary>
+    /// <summary>Riding the first map's skate line from the console.</summary>
     public class SkatingTests : World
     {
         static SkateController Skater => UnityEngine.Object.FindFirstObjectByType<SkateController>();
